@@ -10,7 +10,8 @@ using System.Web.Script.Serialization;
 using Xunit;
 
 namespace NorteTra.Tests {
-    // Runs from the start end at the signature check; tests behind it call what Main calls next.
+    // Runs from the start end at the signature check, which no config made here passes; the tests
+    // behind it call the private static methods that Main calls next.
     public class ProgramTests {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
         private static readonly Assembly App = Assembly.Load("Program");
@@ -22,13 +23,14 @@ namespace NorteTra.Tests {
             Program.GetField("LogPath", Private).SetValue(null, At("bootstrap.log"));
         }
 
-        internal static string NewFolder() {
+        private static string NewFolder() {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         }
 
         private string At(string name) {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name)));
-            return Path.Combine(dir, name);
+            string path = Path.Combine(dir, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            return path;
         }
 
         private void Write(string name, string text) {
