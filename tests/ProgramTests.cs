@@ -123,8 +123,9 @@ namespace NorteTra.Tests {
 
         [Fact]
         public void ApplyZoneResourcesAddsCheckedPaksForZone2AndDropsThemForZone1() {
-            string www = NewFolder(), cfg = At("Client/EEResources.cfg"), data = Path.GetDirectoryName(At("Data/z2t.pak"));
-            foreach (string name in new[] { "z2t.pak", "z2u.pak", "z2x.pak" }) { File.WriteAllText(Path.Combine(www, name), name == "z2x.pak" ? "tampered" : name); }
+            string www = NewFolder(), cfg = At("Client/EEResources.cfg"), data = Directory.CreateDirectory(Path.Combine(dir, "Data")).FullName;
+            foreach (string name in new[] { "z2t.pak", "z2u.pak" }) { File.WriteAllText(Path.Combine(www, name), name); }
+            File.WriteAllText(Path.Combine(www, "z2x.pak"), "tampered");
             const string before = "[TableFile]\r\nPak = ../Data/t.pak\r\n\r\n[UI]\r\nPak = ../Data/u.pak\r\n[LuaScript]\r\n";
             File.WriteAllText(cfg, before);
             using (LocalHttps https = new LocalHttps(www))
