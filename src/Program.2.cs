@@ -219,8 +219,9 @@ namespace NorteTra {
 
         /// <summary>
         /// Only a cached config that still passes signature and expiry checks can block a
-        /// candidate. Signature and data errors are rethrown so the endpoint is skipped; any other
-        /// failure (unreadable file, unparsable date) is logged and the cache is ignored.
+        /// candidate. The rollback rejection is rethrown so the endpoint is skipped; a cache that
+        /// fails its checks, or any other failure (unreadable file, unparsable date), is logged
+        /// and the cache is ignored.
         /// </summary>
         private static void RejectRollback(SignedConfig candidate) {
             string cacheDir = Path.Combine(BaseDirectory, "BootstrapCache");
@@ -229,7 +230,7 @@ namespace NorteTra {
             if (!File.Exists(cachedJson) || !File.Exists(cachedSig)) { return; }
             try {
                 SignedConfig old = new SignedConfig { JsonBytes = File.ReadAllBytes(cachedJson), SignatureText = File.ReadAllText(cachedSig, Encoding.ASCII).Trim(), Source = "本机签名缓存" };
-                ValidateSignedConfig(old);
+                try { ValidateSignedConfig(old); } catch (Exception ex) { Log("读取回滚保护状态失败，忽略无效缓存：" + ex.Message); return; }
                 DateTimeOffset candidateTime = DateTimeOffset.Parse(candidate.Config.issued_at);
                 DateTimeOffset oldTime = DateTimeOffset.Parse(old.Config.issued_at);
                 // An equal issued_at is accepted, so the same config served again is not treated

@@ -73,7 +73,7 @@ namespace NorteTra.Tests {
         }
 
         [Fact]
-        public void LocalConfigUsesOnlyTheBundledPair() {
+        public void LocalConfigUsesOnlyTheBundledPairAndABrokenCacheIsNoRollbackBaseline() {
             string log;
             Assert.Equal(1, Run("--check --local-config", out log));
             Assert.Contains("没有可用的本机签名配置", log);
@@ -82,6 +82,13 @@ namespace NorteTra.Tests {
             Write("bootstrap.json.sig", "not base64!");
             Assert.Equal(1, Run("--check --local-config", out log));
             Assert.Contains("签名不是有效的 Base64 数据", log);
+            Write("BootstrapCache/bootstrap.json", "{}");
+            Write("BootstrapCache/bootstrap.json.sig", "not base64!");
+            Type type = App.GetType("NorteTra.SignedConfig");
+            object candidate = Activator.CreateInstance(type);
+            type.GetField("Config").SetValue(candidate, Config("{'issued_at':'2026-01-01T00:00:00Z'}"));
+            Call("RejectRollback", candidate);
+            Assert.Contains("忽略无效缓存", File.ReadAllText(At("bootstrap.log")));
         }
 
         [Fact]
