@@ -323,6 +323,8 @@ namespace NorteTra {
                 // to zone 1.
                 if (File.Exists(zonePath) && File.ReadAllText(zonePath).Trim() == "2") { last = 2; }
             } catch { }
+            // --check shows no dialog: it takes the default the dialog offers, the last choice.
+            if (args != null && Array.Exists(args, delegate(string a) { return String.Equals(a, "--check", StringComparison.OrdinalIgnoreCase); })) { return last; }
             int chosen = 0;
             // A real form (not MessageBox.Show), so the initial focus can be
             // parked on the zone the player entered last time.

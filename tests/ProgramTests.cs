@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -96,6 +97,12 @@ namespace NorteTra.Tests {
             object zone2 = Config("{'zone2_server_list_url':'https://h/2','zone2_paks':[{'name':'z2a.pak'}]}");
             Assert.Equal(2, Call("ChooseZone", zone2, new[] { "--zone2" }));
             Assert.Equal(1, Call("ChooseZone", zone2, new[] { "--zone1" }));
+            Write("Support/zone.txt", "2");
+            object unattended = null;
+            Thread check = new Thread(() => unattended = Call("ChooseZone", zone2, new[] { "--check" })) { IsBackground = true };
+            check.Start();
+            Assert.True(check.Join(30000));
+            Assert.Equal(2, unattended);
             Assert.Equal(1, Call("ChooseZone", Config("{'zone2_server_list_url':'https://h/2'}"), new[] { "--zone2" }));
         }
 
