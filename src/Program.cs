@@ -348,7 +348,7 @@ namespace NorteTra {
                 dlg.Controls.Add(zone1);
                 dlg.Controls.Add(zone2);
                 // Pressing Enter picks the zone that was played last time.
-                dlg.AcceptButton = last == 2 ? (IButtonControl)zone2 : zone1;   // bare Enter lands where the player last played
+                dlg.AcceptButton = last == 2 ? zone2 : zone1;
                 dlg.Shown += delegate { (last == 2 ? zone2 : zone1).Focus(); };
                 dlg.ShowDialog();
             }
@@ -400,7 +400,7 @@ namespace NorteTra {
             for (int k = 0; k < lines.Count; k++) {
                 // Every z2 pak line is dropped first, so zone 1 ends up with none and zone 2 gets
                 // exactly one fresh set, however many times this runs.
-                if (Regex.IsMatch(lines[k], @"^\s*Pak\s*=\s*\.\./Data/z2[a-z0-9_]*\.pak\s*$", RegexOptions.IgnoreCase)) { continue; }   // never apply twice
+                if (Regex.IsMatch(lines[k], @"^\s*Pak\s*=\s*\.\./Data/z2[a-z0-9_]*\.pak\s*$", RegexOptions.IgnoreCase)) { continue; }
                 newLines.Add(lines[k]);
                 newEols.Add(eols[k]);
             }
@@ -446,8 +446,6 @@ namespace NorteTra {
         // one is left untouched so it is never re-fetched.
         private static void EnsurePak(PakSpec pak) {
             string localPath = Path.Combine(BaseDirectory, "Data", pak.name);
-            // An existing file with the right hash is reused, and any other state is downloaded
-            // again.
             if (File.Exists(localPath) && Sha256File(localPath) == pak.sha256) { return; }
             string tempPath = localPath + ".download";
             Log("下载原版大区数据：" + pak.name);
