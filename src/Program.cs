@@ -130,8 +130,7 @@ namespace NorteTra {
             using (TimeoutWebClient client = new TimeoutWebClient()) {
                 byte[] json = client.DownloadData(jsonUrl);
                 // The signature is always expected at the same URL with ".sig" appended.
-                string signatureUrl = jsonUrl + ".sig";
-                byte[] sigBytes = client.DownloadData(signatureUrl);
+                byte[] sigBytes = client.DownloadData(jsonUrl + ".sig");
                 string signature = Encoding.ASCII.GetString(sigBytes).Trim();
                 return new SignedConfig { JsonBytes = json, SignatureText = signature, Source = jsonUrl };
             }
@@ -173,8 +172,7 @@ namespace NorteTra {
             // Decoding happens only after the signature matches, and an invalid UTF-8 byte
             // sequence throws instead of being silently replaced.
             string json = new UTF8Encoding(false, true).GetString(signed.JsonBytes);
-            JavaScriptSerializer serializer = new JavaScriptSerializer();
-            BootstrapConfig config = serializer.Deserialize<BootstrapConfig>(json);
+            BootstrapConfig config = new JavaScriptSerializer().Deserialize<BootstrapConfig>(json);
             if (config == null || config.schema != 1) {
                 throw new InvalidDataException("配置格式或 schema 不受支持。");
             }
@@ -385,15 +383,14 @@ namespace NorteTra {
             // The file is decoded and re-encoded with the same system code page, so unchanged
             // lines round-trip byte for byte.
             string text = Encoding.Default.GetString(raw);
-            // The "$" alternative also yields an empty match at the end of the text, which is
-            // skipped below. A last line without a newline keeps an empty eol.
-            MatchCollection m = Regex.Matches(text, @"([^\r\n]*)(\r\n|\n|\r|$)");   // keeps each line's own line ending
             List<string> lines = new List<string>();
             List<string> eols = new List<string>();
-            foreach (Match x in m) {
-                if (x.Length == 0) { continue; }
-                lines.Add(x.Groups[1].Value);
-                eols.Add(x.Groups[2].Value);
+            // The "$" alternative also yields an empty match at the end of the text, which is
+            // skipped below. A last line without a newline keeps an empty eol.
+            foreach (Match match in Regex.Matches(text, @"([^\r\n]*)(\r\n|\n|\r|$)")) {   // keeps each line's own line ending
+                if (match.Length == 0) { continue; }
+                lines.Add(match.Groups[1].Value);
+                eols.Add(match.Groups[2].Value);
             }
             List<string> newLines = new List<string>();
             List<string> newEols = new List<string>();
@@ -479,8 +476,7 @@ namespace NorteTra {
             // A UTF-8 or UTF-16LE BOM is detected, and anything else is read as code page 936. The
             // same encoding and BOM are written back.
             Encoding encoding = DetectEncoding(raw);
-            byte[] withoutBom = RemoveBom(raw);
-            string text = encoding.GetString(withoutBom);
+            string text = encoding.GetString(RemoveBom(raw));
             // The file's own line ending is kept. A file with any CRLF is rejoined entirely with
             // CRLF.
             string newline = text.Contains("\r\n") ? "\r\n" : "\n";
@@ -511,8 +507,7 @@ namespace NorteTra {
             string updated = String.Join(newline, lines);
             string temp = path + ".bootstrap.tmp";
             string backup = path + ".bootstrap.bak";
-            byte[] toWrite = AddBomIfNeeded(encoding, encoding.GetBytes(updated));
-            File.WriteAllBytes(temp, toWrite);
+            File.WriteAllBytes(temp, AddBomIfNeeded(encoding, encoding.GetBytes(updated)));
             try {
                 // If File.Replace fails, a plain backup, copy and delete sequence is used instead.
                 // In that path the target is briefly being overwritten in place.
