@@ -1,9 +1,5 @@
 using System;
 using System.Net;
-using System.Security.Cryptography;
-using System.Threading;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace NorteTra
 {
